@@ -1,0 +1,10 @@
+namespace Syromex.LocalRegister
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            LocalRegiser.DoRegisterModule();
+        }
+    }
+}
