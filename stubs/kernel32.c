@@ -94,15 +94,10 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     const char *start = f.line ? f.value : def;
     int count = f.line ? (int)(f.value_end - f.value) : (int)strlen(def);
 
-    if (size <= 0)
-        count = 0;
-    else
-    {
-        if (count > size - 1)
-            count = size - 1;
-        memcpy(buffer, start, count);
-        buffer[count] = '\0';
-    }
+    if (count > size - 1)
+        count = size - 1;
+    memcpy(buffer, start, count);
+    buffer[count] = '\0';
     free(text);
     return count;
 }
