@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using System;
 using System.Globalization;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
